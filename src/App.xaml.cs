@@ -1,0 +1,8 @@
+namespace FreeRecorderExplorer
+{
+    using System.Windows;
+
+    public partial class App : Application
+    {
+    }
+}
