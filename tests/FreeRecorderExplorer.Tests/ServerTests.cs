@@ -71,7 +71,6 @@ namespace FreeRecorderExplorer.Tests
             {
                 try { server.Start(); }
                 catch (Exception e) { startError = e; }
-                events.Add("returned");
             });
             serverThread.Start();
             Assert.StartsWith("connection Waiting for a device on 127.0.0.1:", Next());
@@ -111,7 +110,7 @@ namespace FreeRecorderExplorer.Tests
             byte[] content = new byte[300000];
             new Random(1).NextBytes(content);
             File.WriteAllBytes(Path.Combine(recordings, "rec.3gp"), content);
-            File.WriteAllText(Path.Combine(downloads, "rec.3gp"), "older and longer than nothing");
+            File.WriteAllText(Path.Combine(downloads, "rec.3gp"), "an older download");
             StartServer();
             ConnectDevice("Phone");
             while (!Next().StartsWith("list")) { }
