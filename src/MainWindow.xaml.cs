@@ -222,6 +222,7 @@ namespace FreeRecorderExplorer
             #endregion
 
             this.btnDownloadAll.IsEnabled = false;
+            this.btnDownload.IsEnabled = false;
             // One-based counter for the "(n/total)" label. The first file shows "(1/5)" for five
             // recordings, and DownloadEnded increments it for the next file.
             downloadingCnt = 1;
@@ -286,7 +287,8 @@ namespace FreeRecorderExplorer
 
         private void listviewRecordings_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            this.btnDownload.IsEnabled = this.listviewRecordings.SelectedItem != null;
+            // A selection doesn't enable Download while a file or download-all is in progress.
+            this.btnDownload.IsEnabled = this.listviewRecordings.SelectedItem != null && !downloadingAll && pbDownloading.Visibility != Visibility.Visible;
         }
 
         private void btnConnection_Click(object sender, RoutedEventArgs e)
