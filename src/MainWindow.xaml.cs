@@ -99,11 +99,11 @@ namespace FreeRecorderExplorer
                 recordings = a.Recordings;
                 this.listviewRecordings.DataContext = recordings;
 
-                // During download-all, a newly received list wakes the waiting worker instead of
-                // re-enabling the button.
+                // During download-all, a list without the requested file is the device's answer to
+                // that request, so it wakes the waiting worker instead of re-enabling the button.
                 if (!downloadingAll)
                     this.btnDownloadAll.IsEnabled = true; // enable button for downloading all files
-                else
+                else if (!recordings.Any(r => r.Name == downloadingFile.Name))
                     are.Set();
             };
 
