@@ -71,7 +71,7 @@ namespace FreeRecorderExplorer
             BackgroundWorker bwServer = new BackgroundWorker();
 
             // start server
-            bwServer.DoWork += (param0, param1) =>
+            bwServer.DoWork += (worker, args) =>
             {
                 try
                 {
@@ -94,9 +94,9 @@ namespace FreeRecorderExplorer
 
 
             // item processing on server delegates
-            server.RecordingListReceived += (s, a) =>
+            server.RecordingListReceived += (sender, args) =>
             {
-                recordings = a.Recordings;
+                recordings = args.Recordings;
                 this.listviewRecordings.DataContext = recordings;
 
                 // During download-all, a list without the requested file is the device's answer to
@@ -107,7 +107,7 @@ namespace FreeRecorderExplorer
                     are.Set();
             };
 
-            server.DownloadStarted += (param0, param1) =>
+            server.DownloadStarted += (sender, args) =>
             {
                 txtDownloadingFile.Text = "Downloading: " + downloadingFile.Name;
                 
@@ -123,7 +123,7 @@ namespace FreeRecorderExplorer
                 this.btnDownload.IsEnabled = false; // disable button for downloading one selected file
             };
 
-            server.DownloadEnded += (param0, param1) =>
+            server.DownloadEnded += (sender, args) =>
             {
                 pbDownloading.Visibility = Visibility.Hidden;
                 txtPercent.Visibility = Visibility.Hidden;
@@ -149,7 +149,7 @@ namespace FreeRecorderExplorer
                 txtPercent.Text = args.Percentage.ToString() + " %";
             };
 
-            server.ErrorDisconnected += (param0, param1) =>
+            server.ErrorDisconnected += (sender, args) =>
             {
                 pbDownloading.Visibility = Visibility.Hidden;
                 txtPercent.Visibility = Visibility.Hidden;
@@ -233,7 +233,7 @@ namespace FreeRecorderExplorer
 
             // thread for sending requests for all recordings
             BackgroundWorker bwDownloadAll = new BackgroundWorker();
-            bwDownloadAll.DoWork += (param0, param1) =>
+            bwDownloadAll.DoWork += (worker, args) =>
             {
                 foreach (RecordItem item in recs)
                 {
